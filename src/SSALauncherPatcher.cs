@@ -121,6 +121,8 @@ namespace SSALauncherPatcher
 
             ParseArg("--launcherDownloadUrl", out launcherDownloadUrl, launcherDownloadUrl);
             ParseArg("--launcherHashDownloadUrl", out launcherHashDownloadUrl, launcherHashDownloadUrl);
+            ParseArg("--fetchHashUrl", out fetchHashUrl, fetchHashUrl);
+            ParseArg("--fetchDownloadUrl", out fetchDownloadUrl, fetchDownloadUrl);
 
             exeParentPath = Directory.GetParent(System.Windows.Forms.Application.ExecutablePath).Parent.FullName;
             Directory.SetCurrentDirectory(exeParentPath);
