@@ -302,7 +302,7 @@ namespace SSALauncherPatcher
             {
                 if(!patch)
                 {
-                    string args = string.Join(" ", Environment.GetCommandLineArgs());
+                    string args = "\"" + string.Join("\" \"", Environment.GetCommandLineArgs()) + "\"";
                     args = args + " -env " + env + " -" + env + " -popupwindow -patch";
                     Process.Start(exeToStart, args);
 
@@ -432,11 +432,16 @@ namespace SSALauncherPatcher
         {
             bytesReceived = (int)e.BytesReceived;
             totalBytesToReceive = (int)e.TotalBytesToReceive;
-            downloadProgress = (int)(((float)bytesReceived / totalBytesToReceive) * 100);
+            downloadProgress = e.ProgressPercentage;
         }
 
         void DownloadLauncherFilesCompletedCallback(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                return;
+            }
+
             state = State.RemoveOldLauncherFiles;
         }
 
@@ -444,11 +449,16 @@ namespace SSALauncherPatcher
         {
             bytesReceived = (int)e.BytesReceived;
             totalBytesToReceive = (int)e.TotalBytesToReceive;
-            downloadProgress = (int)(((float)bytesReceived / totalBytesToReceive) * 100);
+            downloadProgress = e.ProgressPercentage;
         }
 
         void DownloadLauncherHashFilesCompletedCallback(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                return;
+            }
+
             if(patch)
             {
                 state = State.Verifying;
@@ -570,8 +580,8 @@ namespace SSALauncherPatcher
                 }
                 catch (System.Exception e)
                 {
-                    state = State.Error;
                     errorString = state.ToString() + " : " + e.GetType().ToString();
+                    state = State.Error;
                 }
             }
         }
@@ -614,8 +624,8 @@ namespace SSALauncherPatcher
                 }
                 catch (System.Exception e)
                 {
-                    state = State.Error;
                     errorString = state.ToString() + " : " + e.GetType().ToString();
+                    state = State.Error;
                 }
             }
         }
@@ -669,8 +679,8 @@ namespace SSALauncherPatcher
             }
             catch (System.Exception e)
             {
-                state = State.Error;
                 errorString = state.ToString() + " : " + e.GetType().ToString();
+                state = State.Error;
             }
         }
 
@@ -706,7 +716,7 @@ namespace SSALauncherPatcher
         {
             try
             {
-                string args = string.Join(" ", Environment.GetCommandLineArgs());
+                string args = "\"" + string.Join("\" \"", Environment.GetCommandLineArgs()) + "\"";
                 args = args + " -env " + env + " -" + env + " -popupwindow";
                 Process.Start(exeParentPath + "/Launcher/SteelSwarmApocalypse_launcher.exe", args);
                 state = State.Done;

@@ -57,6 +57,8 @@ public class PatcherTests : IDisposable
 
     static string Dead() => "http://127.0.0.1:" + FreePort();
 
+    static string Urls(string host) => " --launcherHashDownloadUrl " + host + "/files/hash.json --launcherDownloadUrl " + host + "/files/launcher.zip";
+
     static string Fetch(string hashApi, string zipApi) =>
         " --fetchHashUrl " + hashApi + "/fetch/patcher/launcher-hash-download-url --fetchDownloadUrl " + zipApi + "/fetch/patcher/launcher-download-url";
 
@@ -77,6 +79,30 @@ public class PatcherTests : IDisposable
             try { using (new TcpClient("127.0.0.1", port)) return true; }
             catch (SocketException) { return false; }
         }));
+        return "http://127.0.0.1:" + port;
+    }
+
+    // Passes the API's files on with no Content-Length, a second between the first byte and the rest.
+    static string Unsized(string api)
+    {
+        int port = FreePort();
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        listener.Start();
+        new Thread(() =>
+        {
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                byte[] body = new WebClient().DownloadData(api + context.Request.Url.AbsolutePath);
+                context.Response.SendChunked = true;
+                context.Response.OutputStream.Write(body, 0, 1);
+                context.Response.OutputStream.Flush();
+                Thread.Sleep(1000);
+                context.Response.OutputStream.Write(body, 1, body.Length - 1);
+                context.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
         return "http://127.0.0.1:" + port;
     }
 
@@ -166,10 +192,14 @@ public class PatcherTests : IDisposable
     public void GivenDownloadUrlsInstallWithoutTheFetchApi()
     {
         string api = Api(Served);
-        string urls = " --launcherHashDownloadUrl " + api + "/files/hash.json --launcherDownloadUrl " + api + "/files/launcher.zip";
-        Assert.True(Patch(Fetch(Dead(), Dead()) + urls).WaitForExit(Minute));
+        Assert.True(Patch(Fetch(Dead(), Dead()) + Urls(api)).WaitForExit(Minute));
         Assert.EndsWith("-env prod -prod -popupwindow", LauncherArgs());
         AssertLauncherIsServed();
+
+        // Files sent with no Content-Length install the same.
+        Directory.Delete(Launcher, true);
+        Assert.True(Patch(Fetch(Dead(), Dead()) + Urls(Unsized(api))).WaitForExit(Minute));
+        Assert.EndsWith("-env prod -prod -popupwindow", LauncherArgs());
     }
 
     [Fact]
@@ -179,6 +209,13 @@ public class PatcherTests : IDisposable
         Assert.False(Patch(Fetch(Dead(), Dead())).WaitForExit(5000));
         Assert.False(Directory.Exists(Launcher));
         Assert.False(File.Exists(HashFile));
+        Assert.False(File.Exists(Zip));
+        Stop();
+
+        // Hash list not found: the zip is not downloaded.
+        string api = Api(Served);
+        Assert.False(Patch(Fetch(Dead(), api) + " --launcherHashDownloadUrl " + api + "/files/missing.json").WaitForExit(5000));
+        Assert.False(Directory.Exists(Launcher));
         Assert.False(File.Exists(Zip));
         Stop();
 
@@ -192,5 +229,11 @@ public class PatcherTests : IDisposable
         Assert.False(File.Exists(ArgsFile));
         Assert.True(File.Exists(Zip));
         Assert.True(File.Exists(HashFile));
+        Stop();
+
+        // Patch mismatch and the zip can't be had: the installed launcher stays.
+        Assert.False(Patch(Fetch(Api(other), Dead()) + " --patch --launcherDownloadUrl " + Dead() + "/files/launcher.zip").WaitForExit(5000));
+        Assert.True(File.Exists(Path.Combine(Launcher, "SteelSwarmApocalypse_launcher.exe")));
+        Assert.False(File.Exists(ArgsFile));
     }
 }
