@@ -207,7 +207,7 @@ namespace SSALauncherPatcher
 
                         label1.Text = "Downloading Launcher Files";
                         label2.Text = mbRecieved + "MB / " + mbTotal + "MB";
-                        progressBar.Value = (int)downloadProgress;
+                        progressBar.Value = downloadProgress;
                         progressBar.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
                         button1.Visible = false;
                     }
@@ -219,7 +219,7 @@ namespace SSALauncherPatcher
 
                         label1.Text = "Downloading Hash";
                         label2.Text = mbRecieved + "MB / " + mbTotal + "MB";
-                        progressBar.Value = (int)downloadProgress;
+                        progressBar.Value = downloadProgress;
                         progressBar.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
                         button1.Visible = false;
                     }
@@ -244,7 +244,7 @@ namespace SSALauncherPatcher
                     {
                         label1.Text = "Verifying Files";
                         label2.Text = filesVerified + " files verified of " + filesToVerify + " files";
-                        progressBar.Value = (int)verificationProgress;
+                        progressBar.Value = verificationProgress;
                         progressBar.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
                         button1.Visible = false;
                     }
@@ -668,7 +668,7 @@ namespace SSALauncherPatcher
                                 else
                                 {
                                     filesVerified += 1;
-                                    verificationProgress = (int)((float)filesVerified / (float)filesToVerify * 100);
+                                    verificationProgress = (int)((float)filesVerified / filesToVerify * 100);
                                 }
                             }
                         }
