@@ -559,7 +559,7 @@ namespace SSALauncherPatcher
                     };
 
                     StringContent stringContent = new StringContent(JsonSerializer.Serialize(new FetchLauncherDownloadUrlRequestDataWrapper { data = requestData })
-                                , UnicodeEncoding.UTF8, "application/json");
+                                , Encoding.UTF8, "application/json");
 
                     using (var httpClient = new HttpClient())
                     {
@@ -603,7 +603,7 @@ namespace SSALauncherPatcher
                     };
 
                     StringContent stringContent = new StringContent(JsonSerializer.Serialize(new FetchLauncherHashDownloadUrlRequestDataWrapper { data = requestData })
-                                , UnicodeEncoding.UTF8, "application/json");
+                                , Encoding.UTF8, "application/json");
 
                     using (var httpClient = new HttpClient())
                     {
